@@ -30,6 +30,19 @@ internal sealed class Window {
         return folder;
     }
 
+    /// <summary>A copy of the stand-in workspace (stubs/workspace), so that no state lands in the repo.</summary>
+    internal static string Workspace() {
+        var source = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(source, "stubs", "workspace"))) source = Path.GetDirectoryName(source.TrimEnd('/'));
+        source = Path.Combine(source, "stubs", "workspace");
+        var folder = NewFolder();
+        foreach (var file in new[] { "desktop_control.py", "apply_app_patch.py", "runtime/python.exe", "sandbox/guided_lab.py" }) {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, file)));
+            File.Copy(Path.Combine(source, file), Path.Combine(folder, file));
+        }
+        return folder;
+    }
+
     /// <summary>Shows the window, runs the script inside its message loop, then closes it.</summary>
     internal void Run(Func<Task> script) {
         Exception failure = null;
@@ -38,6 +51,7 @@ internal sealed class Window {
             if (!Form.IsDisposed) Form.Close();
         };
         Application.Run(Form);
+        boxes?.Dispose();
         if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
@@ -58,20 +72,30 @@ internal sealed class Window {
         return Field<NotifyIcon>("tray").ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(item => item.Text == title);
     }
 
-    /// <summary>Clicks a tray item; the message box it shows, if an answer is given, gets that answer.</summary>
-    internal void Click(string title, DialogResult? answer = null) {
-        if (answer == null) { Item(title).PerformClick(); return; }
-        var timer = new Timer { Interval = 100 };
-        timer.Tick += (_, _) => {
-            foreach (Form box in Application.OpenForms.Cast<Form>().ToList()) {
-                if (box == Form) continue;
-                timer.Stop();
-                Boxes.Add(box.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(box)).FirstOrDefault(text => text != null && text != box.Text) ?? box.Text);
-                box.DialogResult = answer.Value;
-            }
-        };
-        timer.Start();
+    /// <summary>
+    /// Clicks a tray item once no helper request is running, as a user would retry a click that was
+    /// ignored. If an answer is given, every message box shown from then on gets it, and Boxes holds
+    /// the texts of those shown since this click.
+    /// </summary>
+    internal async Task Click(string title, DialogResult? answer = null) {
+        await Until(() => !Field<bool>("busy"), "the helper to answer");
+        if (answer != null) {
+            Boxes.Clear();
+            this.answer = answer.Value;
+            if (boxes == null) { boxes = new Timer { Interval = 100 }; boxes.Tick += (_, _) => Answer(); boxes.Start(); }
+        }
         Item(title).PerformClick();
+    }
+
+    private DialogResult answer;
+    private Timer boxes;
+
+    private void Answer() {
+        foreach (Form box in Application.OpenForms.Cast<Form>().ToList()) {
+            if (box == Form || !box.Visible) continue;
+            Boxes.Add(box.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(box)).FirstOrDefault(text => text != null && text != box.Text) ?? box.Text);
+            box.DialogResult = answer;
+        }
     }
 
     /// <summary>Raises one of the browser's events as a page would.</summary>

@@ -28,7 +28,7 @@ public class WindowTests {
             var page = window.Raise("NewWindowRequested", new CoreWebView2NewWindowRequestedEventArgs { Uri = Tunnel, IsUserInitiated = true });
             Assert.True(page.Handled);
             await window.Shows(Tunnel);
-            window.Click("Website");
+            await window.Click("Website");
             await window.Shows(Login);
 
             var blocked = window.Raise("NavigationStarting", new CoreWebView2NavigationStartingEventArgs { Uri = "https://evil.example/", NavigationId = 99 });
@@ -36,7 +36,7 @@ public class WindowTests {
             Assert.Equal("External page blocked — use your browser for external links.", window.Status);
 
             var before = window.Browser;
-            window.Click("Reload app window");
+            await window.Click("Reload app window");
             Assert.True(before.IsDisposed);
             Assert.NotSame(before, window.Browser);
             await window.Shows(Login);
@@ -80,18 +80,21 @@ public class WindowTests {
         var window = new Window(Window.NewFolder());
         window.Run(async () => {
             await window.Shows(Login);
-            window.Click("Help", DialogResult.OK);
+            await window.Click("Help", DialogResult.OK);
             Assert.StartsWith("Right-click the Voxel Panel icon", Assert.Single(window.Boxes));
         });
     }
 
     [Fact]
-    public void ExitClosesTheWindowAndRemovesTheTrayIcon() {
+    public void OpenRestoresTheWindowAndExitClosesItAndRemovesTheTrayIcon() {
         var window = new Window(Window.NewFolder());
         var tray = window.Field<NotifyIcon>("tray");
         window.Run(async () => {
             await window.Shows(Login);
-            window.Click("Exit app window (service keeps running)");
+            window.Form.Hide();
+            await window.Click("Open Voxel Panel");
+            Assert.True(window.Form.Visible);
+            await window.Click("Exit app window (service keeps running)");
             await Window.Until(() => window.Form.IsDisposed, "the window to close");
         });
         Assert.Null(tray.Icon);
