@@ -10,6 +10,7 @@ public class ServiceTests {
     private const string SetupPage = "http://127.0.0.1:8000/setup#";
 
     private static bool OnTunnel(Window window) { return window.Page.EndsWith(".trycloudflare.com/") && !window.Loading; }
+    private static bool OnSetup(Window window) { return window.Page.StartsWith(SetupPage) && !window.Loading; }
 
     [Fact]
     public void StartNeedsAnOwnerThenReachesTheTunnelAndStopReturnsToTheLogin() {
@@ -39,7 +40,7 @@ public class ServiceTests {
         window.Run(async () => {
             await window.Shows(Login);
             await window.Click("First-time setup", DialogResult.OK);
-            await Window.Until(() => window.Page.StartsWith(SetupPage) && !window.Loading, "the setup address");
+            await Window.Until(() => OnSetup(window), "the setup address");
             Assert.True(Rules.SafeSetup(window.Page));
             Assert.Equal("Private setup · create your owner; connection starts automatically", window.Status);
 
@@ -59,7 +60,7 @@ public class ServiceTests {
         var window = new Window(workspace);
         window.Run(async () => {
             Assert.Equal("Starting your local workspace…", window.LoadingTitle);
-            await Window.Until(() => window.Page.StartsWith(SetupPage) && !window.Loading, "the setup address");
+            await Window.Until(() => OnSetup(window), "the setup address");
         });
     }
 
