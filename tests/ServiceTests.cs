@@ -134,6 +134,22 @@ public class ReplyTests {
     }
 
     [Fact]
+    public void StartChosenDuringAPollIsSentOnceThePollAnswers() {
+        var stopped = new Dictionary<string, object> { ["ok"] = true, ["status"] = "stopped" };
+        var sent = new List<string>();
+        TaskCompletionSource<Dictionary<string, object>> poll = null;
+        var window = new Window(Source(), command => { sent.Add(command); return command == "status" && poll != null ? poll.Task : Task.FromResult(stopped); });
+        window.Run(async () => {
+            await window.Shows("https://portal.example/login/");
+            poll = new TaskCompletionSource<Dictionary<string, object>>();
+            await Window.Until(() => window.Field<bool>("busy"), "a poll");
+            window.Item("Start on this PC").PerformClick();
+            poll.SetResult(stopped);
+            await Window.Until(() => sent.Contains("start"), "the start request");
+        });
+    }
+
+    [Fact]
     public void AHelperErrorBeforeThePageShowsTheFailureScreen() {
         var window = new Window(Source(true), command => throw new InvalidOperationException("broken"));
         window.Run(async () => {
