@@ -70,7 +70,7 @@ public class WindowTests {
             window.Raise("ProcessFailed", new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = CoreWebView2ProcessFailedKind.RenderProcessExited });
             await Window.Until(() => window.Loading, "the failure screen");
             Assert.Equal("Let's get your workspace back.", window.LoadingTitle);
-            window.Field<Button>("retryWindow").PerformClick();
+            window.Field<Button>("retryButton").PerformClick();
             await window.Shows(Login);
         });
     }
